@@ -1,4 +1,4 @@
-using ZalnoNex.JsonToCSVConverter;
+using static ZalnoNex.JsonToCSVConverter;
 using System;
 using System.Collections;
 using System.Collections.Generic;

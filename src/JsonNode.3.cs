@@ -682,7 +682,7 @@ partial class JsonNode
                     sb.Append(parent.Path);
                     // A concatenated value adds its prefix only when the nesting type is
                     // InBrackets.
-                    if (!ConcatenatedValue || settings.ConcatenatedNestingType == ConcatenatedNestingType.InBrackets)
+                    if (!ConcatenatedValue || settings.ConcatenatedNestingType == SettingValues.ConcatenatedColumnNestingTypeEnum.InBrackets)
                     {
                         if (sb.Length > 0 && this.ThisPrefix != string.Empty)
                         {

@@ -7,17 +7,14 @@ using System.Text.RegularExpressions;
 using NotVisualBasic.FileIO;
 using ClosedXML;
 using static Matrix.GenericEncodingTextFieldParser;
-using static ZalnoNex.ZipManager;
 using System.Text;
 using ZalnoNex;
-using NotNestedDictionary;
 using static ZalnoNex.JsonToCSVConverter;
 
 [DebuggerDisplay("{KeyValueKey} {PrimitiveValue} [{TypeOfStructure}] depth={DepthFromRoot} path={Path} height={MatrixHeight} children={Children.Count}")]
 partial class JsonNode
 {
     private string baseOutputDirectory;
-    public string Path { get { if (this.path == null) this.path = generatePath(); return this.path; } }
     public JsonNode parent;
     private bool? m_isKeyValuePair;
     private int nodeID;

@@ -209,8 +209,8 @@ internal class Matrix : List<Dictionary<string, string>> {
             foreach (var extraColumnValue in extraColumnValues) {
                 for (int j = 0; j < this.Count(); j++) {
                     // Every extra value gets its own "zalnonex_reference_" column, repeated on
-                    // every row built so far.
-                    AddValue(j, "zalnonex_reference_" + extraColumnValue.Key, extraColumnValue.Value, null, false, false);
+                    // every row built so far, so it is not wrapped down again.
+                    AddValue(j, "zalnonex_reference_" + extraColumnValue.Key, extraColumnValue.Value, null, true, false);
                 }
                 i += 1;
             }
@@ -226,17 +226,17 @@ internal class Matrix : List<Dictionary<string, string>> {
                     if (row.ContainsKey(formula.Heading)) {
                         fieldName = row[formula.Heading];
                     }
-                } else if (formula.HeadingType == SettingValues.FormulaType.Constant) {
+                } else if (formula.HeadingType == SettingValues.FormulaType.Literal) {
                     fieldName = formula.Heading;
                 } else {
                     throw new Exception("Formula type not recognised");
                 }
 
-                if (formula.HeadingType == SettingValues.FormulaType.ColumnNameOfRowValue) {
+                if (formula.ValueType == SettingValues.FormulaType.ColumnNameOfRowValue) {
                     if (row.ContainsKey(formula.Value)) {
                         fieldValue = row[formula.Value];
                     }
-                } else if (formula.HeadingType == SettingValues.FormulaType.Constant) {
+                } else if (formula.ValueType == SettingValues.FormulaType.Literal) {
                     fieldValue = formula.Value;
                 } else {
                     throw new Exception("Formula type not recognised");
@@ -590,7 +590,7 @@ internal class Matrix : List<Dictionary<string, string>> {
                 // The parent's concatenated value is stored under this node's path and row.
                 AddValue(jNode.MatrixLineIndex, jNode.Path, jNode.parent.GetConcatenatedValue(false), jNode, false, false);
             } else if (jNode.IsPrimitive) {
-                if (jNode.ConcatenatedValue && settings.ConcatenatedNestingType == SettingValues.ConcatenatedColumnNestingTypeEnum.MultipleColumns) {
+                if (jNode.ConcatenatedValue && settings.ConcatenatedNestingType == SettingValues.ConcatenatedColumnNestingTypeEnum.SeparateColumns) {
                     AddValue(jNode.MatrixLineIndex, jNode.Path, jNode.PrimitiveValue.ToString(), jNode, false, true);
                 } else {
                     AddValue(jNode.MatrixLineIndex, jNode.Path, jNode.PrimitiveValue.ToString(), jNode, false, false);
@@ -702,6 +702,8 @@ internal class Matrix : List<Dictionary<string, string>> {
         using (StreamWriter sw = new StreamWriter(path, append, new UTF8Encoding(this.settings.WriteUTF8ByteOrderMarkAtTopOfFile))) {
             if (settings.IncludeCarriageReturn == false) {
                 sw.NewLine = "\n";
+            } else {
+                sw.NewLine = "\r\n";
             }
 
             //iterate the final matrix
@@ -1344,11 +1346,11 @@ internal class Matrix : List<Dictionary<string, string>> {
 
     internal void ApplyFilterCompareCells(string columnNameToCompare1, string columnNameToCompare2, SQLOperator operationType) {
         var newCollection = new List<List<string>>();
+        newCollection.Add(this.FinalMatrix[0]);
 
         var indexToCompare1 = FinalMatrix[0].IndexOf(GetColumn(columnNameToCompare1));
         var indexToCompare2 = FinalMatrix[0].IndexOf(GetColumn(columnNameToCompare2));
         foreach (var row in this.FinalMatrix.Skip(1)) {
-            if (row[indexToCompare1] == row[indexToCompare2]) {
                 if (
                 (operationType == SQLQuery.OperatorEqual && row[indexToCompare1] == row[indexToCompare2]) ||
                     (operationType == SQLQuery.OperatorNotEqual && row[indexToCompare1] != row[indexToCompare2]) ||
@@ -1357,7 +1359,6 @@ internal class Matrix : List<Dictionary<string, string>> {
                     ) {
                     newCollection.Add(row);
                 }
-            }
         }
 
         this.FinalMatrix = newCollection;
@@ -1456,21 +1457,8 @@ internal class Matrix : List<Dictionary<string, string>> {
         newMatrix.Add(this.FinalMatrix[0]);
 
         foreach (var newRow in this.FinalMatrix.Skip(1)) {
-            var count = 0;
-            var includeRow = true;
-
-            // Loop to compare each row with all other rows
-            foreach (var rowValue in newRow) {
-                foreach (var secondPassData in newMatrix.Skip(1)) {
-                    if (secondPassData.Count != newRow.Count || rowValue != secondPassData[count]) {
-                        includeRow = false;
-                        break;
-                    }
-                }
-                count++;
-            }
-
-            if (!includeRow || newMatrix.Count == 1) {
+            // A row is kept unless a row already kept holds the same values
+            if (!newMatrix.Skip(1).Any(keptRow => keptRow.SequenceEqual(newRow))) {
                 newMatrix.Add(newRow);
             }
         }

@@ -448,6 +448,7 @@ public class SettingValues
     {
         SeparateColumns,
         SingleColumn,
+        InBrackets,
     }
 
     public List<FormulaCell> FormulaCells { get; set; } = new List<FormulaCell>();

@@ -1,10 +1,6 @@
 using System.Text.Json.Serialization;
 
-using DataClasses;
 using Newtonsoft.Json;
-using Google.Apis.Sheets.v4;
-using Google.Apis.Sheets.v4.Data;
-using JsonClasses;
 
 internal class Heading
 {

@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-namespace ZalnoNex
-{
 	internal partial class JsonNode
 	{
 		/// <summary>
@@ -80,4 +78,3 @@ namespace ZalnoNex
 			public ConversionError? ConversionErrorDetail;
 		}
 	}
-}

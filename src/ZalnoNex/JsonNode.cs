@@ -7,8 +7,6 @@ using System.Text.Json;
 
 #nullable disable
 
-namespace ZalnoNex
-{
     partial class JsonNode
     {
 
@@ -111,7 +109,7 @@ namespace ZalnoNex
 
                 // Headers are reparsed for every line; EnumerableIndexes holds any numeric indexes
                 // CSVHeader finds in the header text.
-                var headersForAllLines = headerRow.Select(header => new CSVHeader(header)).ToList();
+                var headersForAllLines = headerRow.Select((header, columnIndex) => new CSVHeader(columnIndex, lineIndex, settings, csvLines)).ToList();
 
                 // The first data row fills the initial dictionary directly; only later rows need a
                 // new array entry opened.
@@ -418,4 +416,3 @@ namespace ZalnoNex
 
         #endregion
     }
-}

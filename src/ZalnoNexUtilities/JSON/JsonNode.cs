@@ -1,4 +1,3 @@
-using ZalnoNexUtilities.JSON;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,16 +6,17 @@ using System.Dynamic;
 using System.Linq;
 using System.Text;
 
-namespace ZalnoNexUtilities.JSON
-{
 
-    [DebuggerDisplay(@"{KeyValueKey} {PrimitiveValue} [{TypeOfStructure}] depth={DepthFromRoot} path={Path} height={MatrixHeight} children={Children.Count}")]
     partial class JsonNode
     {
         private string SerializeJSON(dynamic o, int level)
         {
             decimal d;
             StringBuilder sb = new StringBuilder();
+            if (o is null)
+            {
+                return "null";
+            }
             var oval = o.GetType();
             if (oval == typeof(DynamicJsonObject))
             {
@@ -29,11 +29,16 @@ namespace ZalnoNexUtilities.JSON
             // Primitive element
             else if (IsPrimitiveType(oval))
             {
-                // check for numbers before treating as string
-                if (Decimal.TryParse(Convert.ToString(o), out d))
+                if (o is bool)
                 {
-                    // Any primitive whose text parses as a decimal is written bare, so a string
-                    // holding digits such as "42" becomes the number 42 in the output.
+                    return o ? "true" : "false";
+                }
+                // check for numbers before treating as string
+                if (Decimal.TryParse(Convert.ToString(o), out d) && d.ToString().Length == Convert.ToString(o).Length)
+                {
+                    // Any primitive whose text parses as a decimal and keeps its length when
+                    // reformatted is written bare, so a string holding digits such as "42" becomes
+                    // the number 42 in the output, while "0150" stays a string.
                     return o.ToString();
                 }
                 if (o == "true")
@@ -90,8 +95,8 @@ namespace ZalnoNexUtilities.JSON
                     int len;
                     try
                     {
-                        // Object arrays expose Length and ArrayList exposes Count; the dynamic
-                        // lookup of Length throws on an ArrayList, which falls through to Count.
+                        // Object arrays expose Length and lists expose Count; the dynamic lookup
+                        // of Length throws on a list, which falls through to Count.
                         len = o.Length;
                     }
                     catch (Exception e)
@@ -113,4 +118,3 @@ namespace ZalnoNexUtilities.JSON
             return sb.ToString();
         }
     }
-}

@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 
-namespace Lormemex.Parsing.Symbols
-{
     internal partial class JsonNode
     {
         /// <summary>
@@ -18,7 +16,7 @@ namespace Lormemex.Parsing.Symbols
         public long SizeOfAllPrimitiveChildren => AllPrimitiveChildren.Sum(cc => cc.PrimitiveValue.ToString().Length);
         public string GetJSON()
         {
-            return SerializeJSON(data);
+            return SerializeJSON(data, 0);
         }
 
         public dynamic DataConverted
@@ -71,7 +69,7 @@ namespace Lormemex.Parsing.Symbols
                 // in the shared data that GetJSON later serializes.
                 parent.parent.DataConverted[parent.m_dataConvertedKey] = newValue;
             }
-            else if (parent.DataConverted.GetType() == typeof(ArrayList) || parent.DataConverted.GetType() == typeof(object[]))
+            else if (parent.DataConverted.GetType() == arrayListType || parent.DataConverted.GetType() == typeof(object[]))
             {
                 // Arrays are edited by this node's position. The element type of an object[] must
                 // accept newValue.
@@ -146,7 +144,8 @@ namespace Lormemex.Parsing.Symbols
             }
             return output;
         }
-        // This function aborts the runner thread after the duration time
+        // This function stops waiting for the runner thread after the duration time and throws
+        // TimeoutException; the runner thread, a background thread, is left to finish on its own
         public static R WithTimeout<R>(Func<R> proc, int duration)
         {
             // The worker signals this event whether proc returns or throws, so a wait that times
@@ -165,14 +164,13 @@ namespace Lormemex.Parsing.Symbols
                     ex = e;
                 }
                 reset.Set();
-            });
+            }) { IsBackground = true };
             thread.Start();
             // Wait until the runner thread has started
             while (thread.ThreadState == ThreadState.Unstarted)
                 Thread.Sleep(0);
             if (!reset.WaitOne(duration))
             {
-                thread.Abort();
                 throw new TimeoutException();
             }
 
@@ -214,4 +212,3 @@ namespace Lormemex.Parsing.Symbols
             return "" + value.Replace(@"\\""", "\"").Replace("\"", "\\\"") + "";
         }
     }
-}
