@@ -31,7 +31,7 @@ internal static class Program
             else
             {
                 var text = File.ReadAllText(args[0]);
-                if (Path.GetExtension(args[0]).Equals(".json", StringComparison.OrdinalIgnoreCase) || text.TrimStart().StartsWith("{") || text.TrimStart().StartsWith("["))
+                if (Path.GetExtension(args[0]).Equals(".json", StringComparison.OrdinalIgnoreCase) || text.TrimStart().StartsWith('{') || text.TrimStart().StartsWith('['))
                 {
                     var matrix = SQLQuery.TableFromJSON(settings, text);
                     written = matrix.CSVFileName;

@@ -111,7 +111,7 @@ namespace ZalnoNex
                 result.settings = settings;
                 foreach (var where in Wheres)
                 {
-                    if (IsColumn(where.Value))
+                    if (IsColumn(where.Value.Name))
                         result.ApplyFilterCompareCells(where.Field.Name, where.Value.Name, where.Operator);
                     else
                         result.ApplyFilterByRow(where.Field.Name, where.Value.Name, where.Operator);
@@ -122,7 +122,7 @@ namespace ZalnoNex
                         result.AddColumn(field.SubQuery);
                     else if (field.Function == "concat" || field.Function == "-")
                         result.ConcatenateColumns(field.Parts.Select(p => p.Name).ToList(), field.Alias, field.Function == "concat");
-                    else if (field.Function == null && field.Name != "*" && !IsColumn(field))
+                    else if (field.Function == null && field.Name != "*" && !IsColumn(field.Name))
                         result.FinalMatrix.ForEach(row => row.Add(row == result.FinalMatrix[0] ? field.Alias : field.Name.Trim('\'')));
                 }
                 // ApplyColumnFilters takes the table prefix off when all headings share one, and
@@ -150,14 +150,14 @@ namespace ZalnoNex
             private string SelectedColumn(SQLField field, bool withoutPrefix)
             {
                 var column = field.Function == "group_concat" ? field.Parts[0] : field;
-                if (!IsColumn(column))
+                if (!IsColumn(column.Name))
                     return column.Name == "*" ? "*" : field.Alias;
                 return withoutPrefix ? column.Name.Substring(column.Name.IndexOf('.') + 1) : column.Name;
             }
 
-            private static bool IsColumn(SQLField field)
+            private static bool IsColumn(string name)
             {
-                return field.Name != null && (char.IsLetter(field.Name[0]) || field.Name[0] == '_');
+                return name != null && (char.IsLetter(name[0]) || name[0] == '_') && !keywords.Contains(name.ToUpperInvariant());
             }
 
             private SQLField ParseItem()
@@ -171,7 +171,7 @@ namespace ZalnoNex
                 }
                 if (Accept("AS"))
                     field.Alias = ParseValue().Name;
-                else if (!IsColumn(field))
+                else if (!IsColumn(field.Name))
                     field.Alias = "column" + (SelectFields.Count + 1);
                 return field;
             }
@@ -192,7 +192,7 @@ namespace ZalnoNex
                     return new SQLField { SubQuery = new SQLQuery(settings, new SQLTask { SQL = text }) { SubQueryParent = this, IsSubquery = true } };
                 }
                 var field = ParseValue();
-                if (IsColumn(field) && Accept("("))
+                if (IsColumn(field.Name) && Accept("("))
                 {
                     field = new SQLField { Function = field.Name.ToLowerInvariant() };
                     do field.Parts.Add(ParseValue()); while (Accept(","));
@@ -206,7 +206,7 @@ namespace ZalnoNex
             private SQLField ParseValue()
             {
                 var name = Peek;
-                if (name == null || !(IsColumn(new SQLField { Name = name }) || name[0] == '\'' || char.IsDigit(name[0])) || keywords.Contains(name.ToUpperInvariant()))
+                if (name == null || !(IsColumn(name) || name[0] == '\'' || char.IsDigit(name[0])))
                     throw Error("a column or value");
                 position++;
                 return new SQLField { Name = name, Alias = name.Substring(name.IndexOf('.') + 1) };
@@ -217,7 +217,7 @@ namespace ZalnoNex
                 if (Peek == null || Peek[0] != '\'')
                     throw Error("a file name in single quotes");
                 var table = new SQLTable { Path = ParseValue().Name.Trim('\'') };
-                table.Alias = Peek != null && IsColumn(new SQLField { Name = Peek }) && !keywords.Contains(Peek.ToUpperInvariant()) ? ParseValue().Name : System.IO.Path.GetFileNameWithoutExtension(table.Path);
+                table.Alias = IsColumn(Peek) ? ParseValue().Name : System.IO.Path.GetFileNameWithoutExtension(table.Path);
                 return table;
             }
 
@@ -228,7 +228,7 @@ namespace ZalnoNex
                     throw Error("a comparison");
                 position++;
                 where.Value = ParseValue();
-                if (IsOuterColumn(where.Value) || !IsColumn(where.Field))
+                if (IsOuterColumn(where.Value) || !IsColumn(where.Field.Name))
                 {
                     (where.Field, where.Value) = (where.Value, where.Field);
                     where.Operator = where.Operator == OperatorLessThan ? OperatorGreaterThan : where.Operator == OperatorGreaterThan ? OperatorLessThan : where.Operator;
@@ -243,7 +243,7 @@ namespace ZalnoNex
 
             private bool IsOuterColumn(SQLField field)
             {
-                return IsColumn(field) && field.Name.Contains('.') && !Tables.Any(t => field.Name.StartsWith(t.Alias + ".", StringComparison.OrdinalIgnoreCase));
+                return IsColumn(field.Name) && field.Name.Contains('.') && !Tables.Any(t => field.Name.StartsWith(t.Alias + ".", StringComparison.OrdinalIgnoreCase));
             }
 
             private string Peek => position < tokens.Count ? tokens[position].Groups[1].Value : null;

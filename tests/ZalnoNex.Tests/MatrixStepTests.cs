@@ -2,21 +2,16 @@ using Xunit;
 
 public class MatrixStepTests
 {
-    private static string Rows(Matrix matrix)
-    {
-        return string.Join("/", matrix.FinalMatrix.Select(r => string.Join(",", r)));
-    }
-
     [Fact]
     public void ConcatenateColumnsJoinsOrSubtracts()
     {
         var matrix = TestFiles.ToMatrix(new SettingValues(), "[{\"a\":1,\"b\":\"x\",\"c\":4},{\"a\":2,\"b\":\"y\",\"c\":7.5}]");
 
         matrix.ConcatenateColumns(new List<string> { "a", "'-'", "b" }, "ab", true);
-        Assert.Equal("ab,c/1-x,4/2-y,7.5", Rows(matrix));
+        Assert.Equal("ab,c/1-x,4/2-y,7.5", TestFiles.Rows(matrix));
 
         matrix.ConcatenateColumns(new List<string> { "c", "3" }, "d", false);
-        Assert.Equal("ab,d/1-x,1/2-y,4.5", Rows(matrix));
+        Assert.Equal("ab,d/1-x,1/2-y,4.5", TestFiles.Rows(matrix));
         Assert.Equal("only simple subtraction currently support", Assert.Throws<Exception>(() => matrix.ConcatenateColumns(new List<string> { "ab" }, "e", false)).Message);
     }
 
@@ -27,7 +22,7 @@ public class MatrixStepTests
 
         matrix.ReverseRows();
 
-        Assert.Equal("a,b/5,6/3,4/1,2", Rows(matrix));
+        Assert.Equal("a,b/5,6/3,4/1,2", TestFiles.Rows(matrix));
     }
 
     [Fact]

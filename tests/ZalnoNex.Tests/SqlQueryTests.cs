@@ -21,8 +21,7 @@ public class SqlQueryTests : IDisposable
 
     private static string Run(string sql)
     {
-        var result = new SQLQuery(new SettingValues(), new SQLTask { SQL = sql }).Execute(string.Empty);
-        return string.Join("/", result.FinalMatrix.Select(r => string.Join(",", r)));
+        return TestFiles.Rows(new SQLQuery(new SettingValues(), new SQLTask { SQL = sql }).Execute(string.Empty));
     }
 
     [Fact]
@@ -62,7 +61,7 @@ public class SqlQueryTests : IDisposable
         var sql = "select u.name, (select group_concat(o.item, '+') from 'orders.json' o where o.user = u.id) as items from 'users.json' u";
         var query = new SQLQuery(new SettingValues(), new SQLTask { SQL = sql });
 
-        Assert.Equal("name,items/Ann,pen+ink/Bob,cup/Cy,", string.Join("/", query.Execute(string.Empty).FinalMatrix.Select(r => string.Join(",", r))));
+        Assert.Equal("name,items/Ann,pen+ink/Bob,cup/Cy,", TestFiles.Rows(query.Execute(string.Empty)));
         var parameter = query.SelectFields[1].SubQuery.SubQueryParameters.Single();
         Assert.Equal("u.id", parameter.ReferenceField.Table.Alias + "." + parameter.ReferenceField.Name);
     }

@@ -24,6 +24,11 @@ internal static class TestFiles
         return new Matrix(settings, new JsonNode(settings, json, false), settings.ConcatenatedColumnsDelimiter, true, NewFolder(), true, true, true, null, extraColumns, false, settings.ColumnOrderPriority);
     }
 
+    public static string Rows(Matrix matrix)
+    {
+        return string.Join("/", matrix.FinalMatrix.Select(r => string.Join(",", r)));
+    }
+
     public static string ToCSV(SettingValues settings, string json, List<KeyValuePair<string, string>> extraColumns = null)
     {
         var matrix = ToMatrix(settings, json, extraColumns);
