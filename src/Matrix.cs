@@ -101,8 +101,8 @@ internal class Matrix : List<Dictionary<string, string>> {
     /// <summary>
     /// Each entry is a column name or a quoted or numeric constant. Constants resolve to index -1
     /// through GetColumn and IndexOf. The result replaces all the named columns with one column
-    /// placed at the first entry's index. For example, ["a", "'-'", "b"] with a=1 and b=2 gives
-    /// "1-2".
+    /// placed where the first named column stood among the columns that stay. For example,
+    /// ["a", "'-'", "b"] with a=1 and b=2 gives "1-2".
     /// </summary>
     public void ConcatenateColumns(List<string> columnsOrConstants, string newName, bool add) {
         var newMatrix = new List<List<string>>();
@@ -111,6 +111,8 @@ internal class Matrix : List<Dictionary<string, string>> {
             .ToList();
 
         var oldHeaderRow = FinalMatrix[0];
+        var firstColumnIndex = indexesToConcatenate.Where(i => i != -1).DefaultIfEmpty(oldHeaderRow.Count).First();
+        var newColumnIndex = Enumerable.Range(0, firstColumnIndex).Count(i => !indexesToConcatenate.Contains(i));
 
         var newHeaderRow = new List<string>(
                 oldHeaderRow
@@ -120,7 +122,7 @@ internal class Matrix : List<Dictionary<string, string>> {
                 .ToList()
             );
 
-        newHeaderRow.Insert(indexesToConcatenate.First(), newName);
+        newHeaderRow.Insert(newColumnIndex, newName);
 
         newMatrix.Add(newHeaderRow);
 
@@ -149,7 +151,7 @@ internal class Matrix : List<Dictionary<string, string>> {
                     ++constantOrConstantNumberIndex;
                 }
 
-                newRow.Insert(indexesToConcatenate.First(), sbNewCell.ToString());
+                newRow.Insert(newColumnIndex, sbNewCell.ToString());
             } else {
                 // When add is false, exactly two operands are subtracted as decimals. For example,
                 // "10" and "3.5" give "6.5". Text that is not numeric throws.
@@ -159,7 +161,7 @@ internal class Matrix : List<Dictionary<string, string>> {
                 var a = Convert.ToDecimal(indexesToConcatenate[0] == -1 ? columnsOrConstants[0] : oldRow[indexesToConcatenate[0]]);
                 var b = Convert.ToDecimal(indexesToConcatenate[1] == -1 ? columnsOrConstants[1] : oldRow[indexesToConcatenate[1]]);
 
-                newRow.Insert(indexesToConcatenate.First(), (a - b).ToString());
+                newRow.Insert(newColumnIndex, (a - b).ToString());
             }
 
             newMatrix.Add(newRow);

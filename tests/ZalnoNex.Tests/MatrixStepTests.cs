@@ -13,6 +13,14 @@ public class MatrixStepTests
         matrix.ConcatenateColumns(new List<string> { "c", "3" }, "d", false);
         Assert.Equal("ab,d/1-x,1/2-y,4.5", TestFiles.Rows(matrix));
         Assert.Equal("only simple subtraction currently support", Assert.Throws<Exception>(() => matrix.ConcatenateColumns(new List<string> { "ab" }, "e", false)).Message);
+
+        // A constant named first, and a later column named first: the new column stands where
+        // the first named column stood among the columns that stay.
+        matrix = TestFiles.ToMatrix(new SettingValues(), "[{\"a\":1,\"b\":\"x\",\"c\":4}]");
+        matrix.ConcatenateColumns(new List<string> { "'#'", "b" }, "hb", true);
+        Assert.Equal("a,hb,c/1,#x,4", TestFiles.Rows(matrix));
+        matrix.ConcatenateColumns(new List<string> { "c", "a" }, "ca", false);
+        Assert.Equal("hb,ca/#x,3", TestFiles.Rows(matrix));
     }
 
     [Fact]
