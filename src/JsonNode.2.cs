@@ -22,11 +22,11 @@ partial class JsonNode
             result = Regex.Replace(text, @"(?<!\\)(\\[U]([0-9a-f]{4}))+",
            new MatchEvaluator(
             u =>
-              System.Text.Encoding.UTF8.GetString(
+              new string(
 Enumerable.Range(
       0, u.Groups[0].Value.Length / unicodeLength)
      .Select(n =>
-      byte.Parse(
+      (char)ushort.Parse(
         u.Groups[0].Value.Substring(
           n * unicodeLength + 2, unicodeLength - 2),
         System.Globalization.NumberStyles.AllowHexSpecifier)
@@ -555,7 +555,7 @@ Enumerable.Range(
     public static void ZipFiles(string zipFilename, List<string> filenames, List<string> filenamesInZip = null)
     {
 
-        var zip = ZipStorer.Create(zipFilename, "");
+        using var zip = ZipStorer.Create(zipFilename, "");
 
         foreach (var f in filenames)
         {

@@ -72,7 +72,7 @@ partial class JsonNode
                                 int i2 = s2.IndexOf("*/");
                                 if (i1 >= 0 && i1 < i2)
                                 {
-                                    if (!s2.Substring(i1, i2).Any(cc => JSONCharacters.Contains(cc)))
+                                    if (!s2.Substring(i1, i2 - i1).Any(cc => JSONCharacters.Contains(cc)))
                                     {
                                         s2 = s2.Substring(0, i1) + s2.Substring(i2 + 2);
                                     }
@@ -99,7 +99,7 @@ partial class JsonNode
 
             if (json.EndsWith(","))
             {
-                json = json.Substring(0, json.Length - 2);
+                json = json.Substring(0, json.Length - 1);
             }
 
         }
@@ -189,9 +189,9 @@ partial class JsonNode
 
         try
         {
-            // Drops a leading JavaScript assignment such as var x = ... up to the first bracket or
-            // parenthesis.
-            Regex reVarAssignment = new Regex("^var .*?([\\[\\{\\(])");
+            // Drops a leading JavaScript assignment such as var x = ... up to, but not including, the
+            // first bracket; a parenthesis before it goes too.
+            Regex reVarAssignment = new Regex("^var .*?(?=[\\[\\{])");
             json = reVarAssignment.Replace(json, "").Trim();
         }
         catch (Exception)

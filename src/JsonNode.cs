@@ -109,7 +109,16 @@ partial class JsonNode
         // The header check comes first, so that non-zip files are never extracted.
         if (!IsPKZipHeader(filePath))
             return false;
-        var unzippedEntries = UnzipFile(outputFolder, filePath);
+        List<UnzippedFile> unzippedEntries;
+        try
+        {
+            unzippedEntries = UnzipFile(outputFolder, filePath);
+        }
+        catch (ZipWithinZipException)
+        {
+            // A zip holding another zip is no workbook; the caller's own extraction reports it.
+            return false;
+        }
         var res = IsXLSX(unzippedEntries);
         try
         {
@@ -189,7 +198,7 @@ partial class JsonNode
                     result.Error = "Could not convert - contact us if this continues";
                     return result;
                 }
-                StreamWriter writer = new StreamWriter(unzipped.convertedResultPath);
+                using StreamWriter writer = new StreamWriter(unzipped.convertedResultPath);
                 writer.Write(csv);
                 writer.Flush();
                 writer.Close();
@@ -206,7 +215,7 @@ partial class JsonNode
         var destinationFile = $"{outputFolder}{System.IO.Path.GetFileNameWithoutExtension(csvOrZipPath)}{(unzippedEntries.Count == 1 ? ".json" : ".zip")}";
         if (unzippedEntries.Count == 1 && destinationFile != unzippedEntries[0].convertedResultPath)
         {
-            System.IO.File.Move(unzippedEntries[0].convertedResultPath, destinationFile);
+            System.IO.File.Move(unzippedEntries[0].convertedResultPath, destinationFile, true);
         }
         else if (unzippedEntries.Count > 1)
         {
@@ -349,7 +358,7 @@ partial class JsonNode
         {
             // The child must continue with "__" after the parent prefix. For example, "a" is the
             // parent of "a__b" but not of "ab".
-            return candidateChildPath.StartsWith(parentPath) && candidateChildPath.Replace(parentPath, string.Empty).StartsWith("__");
+            return candidateChildPath.StartsWith(parentPath) && candidateChildPath.Substring(parentPath.Length).StartsWith("__");
         }
     }
     public static bool ValuesExistAtSameLevelOfNesting(List<CSVHeader> headers, string fullHeader, List<string> line)

@@ -1047,10 +1047,10 @@ internal class Matrix : List<Dictionary<string, string>> {
     }
 
     private bool ProbablyJSONDateValue(string theValue) {
-        // Only strings of 21 to 39 characters made of digits and "TZ+:-." are considered. A
+        // Only strings of 20 to 39 characters made of digits and "TZ+:-." are considered. A
         // date-only string of 10 characters is rejected, while a full timestamp with time and zone
         // passes and is then checked by TryParse.
-        if (theValue.Length > 20 && theValue.Length < 40) {
+        if (theValue.Length >= 20 && theValue.Length < 40) {
             if (theValue.All(c => Char.IsDigit(c) || "TZ+:-.".Contains(c))) {
                 DateTimeOffset dto;
                 return DateTimeOffset.TryParse(theValue, out dto);
@@ -1198,9 +1198,10 @@ internal class Matrix : List<Dictionary<string, string>> {
                         }
                     }
 
+                    var isUnixTime = ProbablyUnixDateValue(testValue);
                     var i2 = 1;
                     foreach (var dateValue in FinalMatrix.Skip(1).Select(c => c[colIndex])) {
-                        this.FinalMatrix[i2][colIndex] = ChangeDateFormat(dateValue, newDateFormat, this.settings.ConvertEpochDates);
+                        this.FinalMatrix[i2][colIndex] = ChangeDateFormat(dateValue, newDateFormat, isUnixTime);
                         if (newDateFormat.Contains("|||")) {
                             var splitValues = this.FinalMatrix[i2][colIndex].Split(new string[] { "|||" }, StringSplitOptions.None);
                             this.FinalMatrix[i2][colIndex] = splitValues[0];

@@ -543,17 +543,17 @@ public class SettingValues
         try
         {
             // One off conversion of old settings files names to new ones
-            if (File.Exists("jsoncsv-settings.xml"))
+            if (File.Exists("jsoncsv-settings.xml") && !File.Exists("settings.zalnonex"))
                 File.Move("jsoncsv-settings.xml", "settings.zalnonex");
 
-            if (File.Exists("jsoncsv-filters.xml"))
+            if (File.Exists("jsoncsv-filters.xml") && !File.Exists("filters.zalnonex"))
                 File.Move("jsoncsv-filters.xml", "filters.zalnonex");
             // Each rename is guarded by File.Exists, so running this again after the move does
-            // nothing; File.Move throws if the target already exists, and the catch then returns
-            // default settings.
-            if (File.Exists("jsoncsv-settings.xml"))
+            // nothing; an old file is left where it is when the new one already exists, and the
+            // new one is read.
+            if (File.Exists("jsoncsv-settings.xml") && !File.Exists("settings.zalnonex"))
                 File.Move("jsoncsv-settings.xml", "settings.zalnonex");
-            if (File.Exists("settings.jsoncsv"))
+            if (File.Exists("settings.jsoncsv") && !File.Exists("settings.zalnonex"))
                 File.Move("settings.jsoncsv", "settings.zalnonex");
 
             // A missing or empty file falls through to a new SettingValues with all defaults.

@@ -50,7 +50,8 @@ public class WebClientWrapper  : WebClient
         {
             string cookieHeader = wc.ResponseHeaders[HttpResponseHeader.SetCookie];
             CookieContainer cookies = new CookieContainer();
-            cookies.SetCookies(new Uri(url), cookieHeader);
+            if (cookieHeader != null)
+                cookies.SetCookies(new Uri(url), cookieHeader);
             return cookies;
         }
 

@@ -37,6 +37,11 @@ using System.Text.Json;
                     }
                 }
             }
+            else
+            {
+                // No rows at all give the empty object that a header alone gives.
+                return "{}";
+            }
 
             //name the blanks
             var hc = 0;
@@ -184,7 +189,7 @@ using System.Text.Json;
                                     // A path already covered by a registered ancestor does not get
                                     // its own entry, so each row adds one entry per independent
                                     // array.
-                                    if (!liveArrayWaysDown.Contains(subPath) && !liveArrayWaysDown.Any(way => subPath.StartsWith(way)))
+                                    if (!liveArrayWaysDown.Contains(subPath) && !liveArrayWaysDown.Any(way => IsNestChildOf(way, subPath)))
                                     {
                                         liveArrayWaysDown.Add(subPath);
                                     }

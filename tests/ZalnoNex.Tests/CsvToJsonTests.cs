@@ -38,6 +38,9 @@ public class CsvToJsonTests
         Assert.Equal(
             "[{\"id\":1,\"addr\":{\"city\":\"Oslo\"},\"x\":[\"a\",\"b\"],\"#untitled\":\"c\",\"id--2\":9},{\"id\":2,\"addr\":{\"city\":\"Rome\"},\"x\":[\"d\"],\"#untitled\":\"e\",\"id--2\":8}]",
             Compact(JsonNode.CSVToJSON(lines, new SettingValues())));
+        Assert.Equal("{}", JsonNode.CSVToJSON(JsonNode.CSVStringToLines(""), new SettingValues()));
+        lines = JsonNode.CSVStringToLines("p__ab__x__001,p__ab__x__002,p__abc__x__001,p__abc__x__002\n1,2,3,4\n5,6,7,8\n");
+        Assert.Equal("{\"p\":{\"ab\":[{\"x\":[1,2]},{\"x\":[5,6]}],\"abc\":[{\"x\":[3,4]},{\"x\":[7,8]}]}}", Compact(JsonNode.CSVToJSON(lines, new SettingValues())));
     }
 
     [Fact]
@@ -98,6 +101,11 @@ public class CsvToJsonTests
             using (var reader = new StreamReader(archive.GetEntry("b.json").Open()))
                 Assert.Equal("{\"k\":3,\"v\":4}", Compact(reader.ReadToEnd()));
         }
+        JsonNode.ZipFiles(source + "one.zip", new List<string> { source + "a.csv" });
+        JsonNode.CSVToJSONUnzipped(source + "one.zip", folder, settings);
+        Assert.Null(JsonNode.CSVToJSONUnzipped(source + "one.zip", folder, settings).Error); // a second run replaces one.json
+        JsonNode.ZipFiles(source + "nested.zip", new List<string> { zip });
+        Assert.Equal("Extracting zip file within other zip files not yet supported.  Contact us if you would like this feature.", JsonNode.CSVToJSONUnzipped(source + "nested.zip", folder, settings).Error);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Xunit;
 
@@ -12,7 +13,10 @@ public class EditTests
 
         matrix.EditAll(new Dictionary<string, string> { ["name@@@0"] = "Bob", ["tags@@@1"] = "c" });
 
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // numbers are still written with a point
         var json = JsonDocument.Parse(node.GetJSON()).RootElement;
+        CultureInfo.CurrentCulture = culture;
         Assert.Equal("Bob", json.GetProperty("name").GetString());
         Assert.Equal(new[] { "a", "c" }, json.GetProperty("tags").EnumerateArray().Select(t => t.GetString()));
         Assert.True(json.GetProperty("ok").GetBoolean());

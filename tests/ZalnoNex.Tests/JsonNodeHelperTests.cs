@@ -53,9 +53,9 @@ public class JsonNodeHelperTests
     }
 
     [Fact]
-    public void UnescapeUnicodeCharactersDecodesUTF8Escapes()
+    public void UnescapeUnicodeCharactersDecodesEscapedCharacters()
     {
-        Assert.Equal("Aé and \\\\u0041", JsonNode.UnescapeUnicodeCharacters("\\u0041\\u00c3\\u00a9 and \\\\u0041"));
+        Assert.Equal("Aé中😀 and \\\\u0041", JsonNode.UnescapeUnicodeCharacters("\\u0041\\u00e9\\u4e2d\\ud83d\\ude00 and \\\\u0041"));
     }
 
     [Fact]

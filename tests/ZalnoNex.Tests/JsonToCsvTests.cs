@@ -20,6 +20,7 @@ public class JsonToCsvTests
     [InlineData("// the records\n{\"a\":1,\"b\":2}\n", "\"a\",\"b\"\r\n\"1\",\"2\"\r\n")]
     [InlineData("{\"a\":1}{\"a\":2}", "\"a\"\r\n\"1\"\r\n\"2\"\r\n")]
     [InlineData("var data = {\"a\":1,\"b\":2};", "\"a\",\"b\"\r\n\"1\",\"2\"\r\n")]
+    [InlineData("{\"a\":1, /* note */\n\"b\":2}", "\"a\",\"b\"\r\n\"1\",\"2\"\r\n")]
     public void LooseJSONIsRepairedBeforeConversion(string json, string csv)
     {
         Assert.Equal(csv, TestFiles.ToCSV(new SettingValues(), json));
@@ -88,8 +89,9 @@ public class JsonToCsvTests
         var json = "[{\"when\":1700000000,\"id\":5},{\"when\":1700003600,\"id\":6}]";
         Assert.Equal("\"when\",\"id\"\r\n\"20231114 22:13:20\",\"5\"\r\n\"20231114 23:13:20\",\"6\"\r\n", TestFiles.ToCSV(new SettingValues { ConvertEpochDates = true }, json));
 
-        json = "[{\"at\":\"2023-11-14T22:13:20.000Z\",\"id\":5}]";
+        json = "[{\"at\":\"2023-11-14T22:13:20Z\",\"id\":5}]";
         Assert.Equal("\"at\",\"at__2\",\"id\"\r\n\"2023-11-14\",\"22:13\",\"5\"\r\n", TestFiles.ToCSV(new SettingValues { DateToCustomFormat = "yyyy-MM-dd|||HH:mm" }, json));
+        Assert.Equal("\"at\",\"id\"\r\n\"20231114 22:13:20\",\"5\"\r\n", TestFiles.ToCSV(new SettingValues { ConvertEpochDates = true }, json));
     }
 
     [Theory]

@@ -23,6 +23,7 @@ public class SettingsTests : IDisposable
         settings.SetProxyList("proxy-one:8080\nproxy-two:8080");
         settings.SetLastUserURLList("http://site.example/a");
         File.WriteAllText("settings.zalnonex", JsonSerializer.Serialize(settings));
+        File.WriteAllText("settings.jsoncsv", "{}");
 
         var loaded = SettingValues.LoadSettings("settings.zalnonex");
 

@@ -66,6 +66,7 @@ public class WebClientWrapperTests : IDisposable
             Assert.Equal("abc", WebClientWrapper.GetCookies(client, url).GetCookies(new Uri(url))["session"].Value);
 
             Assert.Equal("cookie=session=abc;auth=Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("ann:pw")), client.DownloadString(url + "echo"));
+            Assert.Empty(WebClientWrapper.GetCookies(client, url).GetCookies(new Uri(url)));
             Assert.Equal("unzipped body", client.DownloadString(url + "gzip"));
         }
     }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Dynamic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -34,12 +35,13 @@ using System.Text;
                     return o ? "true" : "false";
                 }
                 // check for numbers before treating as string
-                if (Decimal.TryParse(Convert.ToString(o), out d) && d.ToString().Length == Convert.ToString(o).Length)
+                string text = Convert.ToString(o, CultureInfo.InvariantCulture);
+                if (Decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out d) && d.ToString(CultureInfo.InvariantCulture) == text)
                 {
-                    // Any primitive whose text parses as a decimal and keeps its length when
-                    // reformatted is written bare, so a string holding digits such as "42" becomes
-                    // the number 42 in the output, while "0150" stays a string.
-                    return o.ToString();
+                    // Any primitive whose invariant text parses as a decimal and reads the same
+                    // when written back is written bare, so a string holding digits such as "42"
+                    // becomes the number 42 in the output, while "0150" and "1,234" stay strings.
+                    return text;
                 }
                 if (o == "true")
                 {
@@ -82,7 +84,7 @@ using System.Text;
                 }
                 else
                 {
-                    sb.Append(Environment.NewLine + GetTabs(level, -2) + "\"" + valuePair.Key + "\": " + SerializeJSON(valuePair.Value, level + 1));
+                    sb.Append(Environment.NewLine + GetTabs(level, -2) + "\"" + valuePair.Key.Replace(@"\", @"\\").Replace("\"", "\\\"") + "\": " + SerializeJSON(valuePair.Value, level + 1));
                 }
             }
 

@@ -127,6 +127,7 @@ using System.Threading;
                 {
                     count++;
                 }
+                output += count;
 
             }
             else if (typeOfStructure.Value == TypeOfItem.ArrayList || typeOfStructure.Value == TypeOfItem.Object)
@@ -137,6 +138,7 @@ using System.Threading;
                 {
                     count++;
                 }
+                output += count;
             }
             else
             {
