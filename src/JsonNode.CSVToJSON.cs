@@ -44,7 +44,7 @@ using System.Text.Json;
             }
 
             //name the blanks
-            var hc = 0;
+            var headerIndex = 0;
             // The copy keeps the raw header text, so duplicates are counted against the original
             // names even after earlier cells have been renamed; two blank headers both count as ""
             // and the second becomes "#untitled2".
@@ -56,21 +56,21 @@ using System.Text.Json;
 
                 if (header.Trim() == string.Empty)
                 {
-                    csvLines[0][hc] = "#untitled";
+                    csvLines[0][headerIndex] = "#untitled";
                 }
 
                 // A header seen once before gets 2, a third occurrence gets 3, and so on: "a,a,a"
                 // becomes "a", "a--2", "a--3".
-                var precedingDupeCount = headers.Take(hc).Count(inner => inner == header);
+                var precedingDupeCount = headers.Take(headerIndex).Count(inner => inner == header);
                 if (precedingDupeCount > 0)
                 {
                     // Blank cells were already renamed above, so this check only sees
                     // whitespace-only text that was not blank before trimming; otherwise "--"
                     // separates the name from the number.
-                    var marker = csvLines[0][hc].Trim() == string.Empty ? string.Empty : "--";
-                    csvLines[0][hc] = csvLines[0][hc] + marker + (precedingDupeCount + 1);
+                    var marker = csvLines[0][headerIndex].Trim() == string.Empty ? string.Empty : "--";
+                    csvLines[0][headerIndex] = csvLines[0][headerIndex] + marker + (precedingDupeCount + 1);
                 }
-                hc += 1;
+                headerIndex += 1;
             }
 
             // Declared dynamic because it starts as a dictionary and is replaced by a list once a
@@ -337,9 +337,9 @@ using System.Text.Json;
                             object formattedValue;
                             // The length check rejects text that changes when reformatted, such as
                             // "007" or "1.50", so those stay strings and keep their exact text.
-                            if (decimal.TryParse(item, out var isItNumeric) && isItNumeric.ToString().Length == item.Length)
+                            if (decimal.TryParse(item, out var number) && number.ToString().Length == item.Length)
                             {
-                                formattedValue = isItNumeric;
+                                formattedValue = number;
                             }
                             else if (item == "true" || item == "True" && settings.CSVTitleCaseBooleanStringsToBoolean)
                             {

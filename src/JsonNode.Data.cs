@@ -104,7 +104,7 @@ using System.Threading;
         {
 
             long output = 0;
-            object fordictionary = data;
+            object structure = data;
             if (IsObjectKeyValuePair(data))
             {
                 data = data.Value;
@@ -112,18 +112,18 @@ using System.Threading;
             if (data == null) return 1;
             if (data.GetType() == typeof(DynamicJsonObject))
             {
-                fordictionary = ((DynamicJsonObject)data).GetDictionary();
+                structure = ((DynamicJsonObject)data).GetDictionary();
             }
-            if (fordictionary.GetType() == typeof(KeyValuePair<string, dynamic>))
+            if (structure.GetType() == typeof(KeyValuePair<string, dynamic>))
             {
-                KeyValuePair<string, dynamic> kvp = (KeyValuePair<string, dynamic>)fordictionary;
+                KeyValuePair<string, dynamic> kvp = (KeyValuePair<string, dynamic>)structure;
 
             }
-            else if (fordictionary.GetType() == typeof(Dictionary<string, dynamic>))
+            else if (structure.GetType() == typeof(Dictionary<string, dynamic>))
             {
-                var childrenfirst = (Dictionary<string, dynamic>)fordictionary;
+                var dictionary = (Dictionary<string, dynamic>)structure;
                 int count = 0;
-                foreach (KeyValuePair<string, dynamic> kv in childrenfirst)
+                foreach (KeyValuePair<string, dynamic> kv in dictionary)
                 {
                     count++;
                 }
@@ -132,7 +132,7 @@ using System.Threading;
             }
             else if (typeOfStructure.Value == TypeOfItem.ArrayList || typeOfStructure.Value == TypeOfItem.Object)
             {
-                System.Collections.IEnumerable enumerable = (System.Collections.IEnumerable)fordictionary;
+                System.Collections.IEnumerable enumerable = (System.Collections.IEnumerable)structure;
                 int count = 0;
                 foreach (dynamic obj in enumerable)
                 {

@@ -396,7 +396,7 @@ Enumerable.Range(
     {
         get
         {
-            return m_PrivativeValue;
+            return m_primitiveValue;
 
 
         }
@@ -460,7 +460,7 @@ Enumerable.Range(
         {
             // Progress is reported at most once every 5 seconds, counting leaf values; the
             // percentage is always 2.
-            RootNode.processedPrimativesSoFar++;
+            RootNode.processedPrimitivesSoFar++;
             if (RootNode.statusDelegate != null && RootNode.lastStatusUpdate.AddSeconds(5) < DateTime.UtcNow)
             {
                 RootNode.lastStatusUpdate = DateTime.UtcNow;
@@ -535,7 +535,7 @@ Enumerable.Range(
 
     public static bool IsPKZipHeader(string path)
     {
-        var isGzip = false;
+        var isPKZip = false;
         using (var s = new FileStream(path, FileMode.Open, FileAccess.Read))
         {
             if (s.Length > 2)
@@ -543,14 +543,14 @@ Enumerable.Range(
                 var marker1 = s.ReadByte();
                 var marker2 = s.ReadByte();
                 // compression is PKZip?
-                isGzip = marker1 == 0x50 && marker2 == 0x4B;
+                isPKZip = marker1 == 0x50 && marker2 == 0x4B;
             }
             s.Close();
 
         }
 
 
-        return isGzip;
+        return isPKZip;
     }
     public static void ZipFiles(string zipFilename, List<string> filenames, List<string> filenamesInZip = null)
     {
@@ -589,7 +589,7 @@ Enumerable.Range(
         {
             var files = zip.ReadCentralDir();
 
-            int unknownIDer = 0;
+            int extractedCount = 0;
             foreach (var f in files)
             {
                 // Archive metadata entries and zero-length entries are skipped, and the counter
@@ -600,13 +600,13 @@ Enumerable.Range(
                 {
                     if (f.FileSize > 0)
                     {
-                        unknownIDer++;
+                        extractedCount++;
 
 
                         var g = new UnzippedFile();
                         // Extracted names are numbered by order, not taken from the entry name, so
                         // duplicates in the archive never clash.
-                        g.extractedPath = System.IO.Path.Combine(outputFolder, System.IO.Path.GetFileNameWithoutExtension(filename)) + "_extracted" + unknownIDer.ToString() + ".tmp";
+                        g.extractedPath = System.IO.Path.Combine(outputFolder, System.IO.Path.GetFileNameWithoutExtension(filename)) + "_extracted" + extractedCount.ToString() + ".tmp";
                         g.originalFilename = f.FilenameInZip;
                         zip.ExtractFile(f, g.extractedPath);
 
@@ -654,11 +654,11 @@ Enumerable.Range(
                 else
                 {
                     //save to disk
-                    using (var FileStream = System.IO.File.Create(outputPath))
+                    using (var output = System.IO.File.Create(outputPath))
                     {
                         // The base stream is the decompressed gzip stream, so the file receives
                         // raw decompressed bytes without text re-encoding.
-                        reader.BaseStream.CopyTo(FileStream);
+                        reader.BaseStream.CopyTo(output);
                         return null;
                     }
                 }

@@ -91,9 +91,9 @@ partial class JsonNode
 
             // Keys that did not qualify by frequency get a second chance below. Only those whose
             // first child is primitive can still be kept in the header.
-            var nodesWithimilarLevelExceptCommonPaths = nodesWithSimilarLevel.Except(keyValuePairsOfCommonPaths.SelectMany(grp => grp)).Distinct();
+            var nodesWithSimilarLevelExceptCommonPaths = nodesWithSimilarLevel.Except(keyValuePairsOfCommonPaths.SelectMany(grp => grp)).Distinct();
 
-            var minRatio = nodesWithimilarLevelExceptCommonPaths.Where(c => c.Children[0].IsPrimitive)
+            var parentPathsKeepingPrimitiveKeys = nodesWithSimilarLevelExceptCommonPaths.Where(c => c.Children[0].IsPrimitive)
                 .GroupBy(c => c.parent.Path)
                 .Select(g => new { parentPath = g.Key, itemCount = g.Select(l => l.KeyValueKey.Distinct().Count()) })
                 .Where(c => c.itemCount.Distinct().Count() < 10)
@@ -101,10 +101,10 @@ partial class JsonNode
                 .Select(c => c.parentPath).ToArray().Distinct().ToList();
 
 
-            foreach (var node in nodesWithimilarLevelExceptCommonPaths)
+            foreach (var node in nodesWithSimilarLevelExceptCommonPaths)
             {
                 var p = node.parent.Path + node.KeyValueKey;
-                if (node.Children[0].IsPrimitive && minRatio.Contains(node.parent.Path))
+                if (node.Children[0].IsPrimitive && parentPathsKeepingPrimitiveKeys.Contains(node.parent.Path))
                 {
                     pathsWhereKeysShouldRemainInHeader.Add(p);
                 }
@@ -349,7 +349,7 @@ partial class JsonNode
     {
         get
         {
-            return m_totalEnumberableItems;
+            return m_totalEnumerableItems;
         }
     }
 
@@ -439,30 +439,30 @@ partial class JsonNode
                 {
                     var x = PrimitiveChildKeys;
 
-                    var rowsWithMoreThan1 = 0;
+                    var childrenSharingKeys = 0;
                     foreach (var item in Children)
                     {
-                        var exists = 0;
+                        var sharedKeyCount = 0;
 
                         foreach (var prefix in item.PrimitiveChildKeys)
                         {
                             if (Children.Exists(cc => cc != item && cc.PrimitiveChildKeys.Contains(prefix)))
                             {
-                                exists++;
+                                sharedKeyCount++;
                             }
                         }
                         // A child counts when more than half of its primitive keys also occur
                         // under some sibling. Children with no primitive keys never count, which
                         // also avoids dividing by zero.
-                        if (item.PrimitiveChildKeys.Count > 0 && Convert.ToDecimal(exists) / Convert.ToDecimal(item.PrimitiveChildKeys.Count) > 0.5m)
+                        if (item.PrimitiveChildKeys.Count > 0 && Convert.ToDecimal(sharedKeyCount) / Convert.ToDecimal(item.PrimitiveChildKeys.Count) > 0.5m)
                         {
-                            rowsWithMoreThan1++;
+                            childrenSharingKeys++;
                         }
                     }
 
                     // The dictionary is ID-style when more than half its children count. An empty
                     // dictionary is never ID-style.
-                    idStyleDictionary = Children.Count > 0 && Convert.ToDecimal(rowsWithMoreThan1) / Convert.ToDecimal(Children.Count) > 0.5m;
+                    idStyleDictionary = Children.Count > 0 && Convert.ToDecimal(childrenSharingKeys) / Convert.ToDecimal(Children.Count) > 0.5m;
                 }
                 else
                 {

@@ -56,39 +56,39 @@ partial class JsonNode
                 try
                 {
                     List<char> JSONCharacters = new List<char>() { '{', '}', '[', ']', '"' };
-                    var tmpList = json.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None).ToList();
-                    List<string> tmpList2 = new List<string>();
-                    if (tmpList.Count > 1)
+                    var lines = json.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None).ToList();
+                    List<string> keptLines = new List<string>();
+                    if (lines.Count > 1)
                     {
-                        foreach (string s in tmpList)
+                        foreach (string s in lines)
                         {
-                            string s2 = s;
+                            string keptLine = s;
                             // A block comment is removed only when it opens and closes on the same
                             // line and holds none of { } [ ] ". A comment spanning lines is left
                             // as is.
-                            if (s2.Contains("/*"))
+                            if (keptLine.Contains("/*"))
                             {
-                                int i1 = s2.IndexOf("/*");
-                                int i2 = s2.IndexOf("*/");
+                                int i1 = keptLine.IndexOf("/*");
+                                int i2 = keptLine.IndexOf("*/");
                                 if (i1 >= 0 && i1 < i2)
                                 {
-                                    if (!s2.Substring(i1, i2 - i1).Any(cc => JSONCharacters.Contains(cc)))
+                                    if (!keptLine.Substring(i1, i2 - i1).Any(cc => JSONCharacters.Contains(cc)))
                                     {
-                                        s2 = s2.Substring(0, i1) + s2.Substring(i2 + 2);
+                                        keptLine = keptLine.Substring(0, i1) + keptLine.Substring(i2 + 2);
                                     }
                                 }
                             }
-                            else if (s2.Contains("//"))
+                            else if (keptLine.Contains("//"))
                             {
-                                int i1 = s2.IndexOf("//");
-                                if (!s2.Substring(0, i1).Any(cc => JSONCharacters.Contains(cc)) || !s2.Substring(i1).Any(cc => JSONCharacters.Contains(cc)))
+                                int i1 = keptLine.IndexOf("//");
+                                if (!keptLine.Substring(0, i1).Any(cc => JSONCharacters.Contains(cc)) || !keptLine.Substring(i1).Any(cc => JSONCharacters.Contains(cc)))
                                 {
-                                    s2 = s2.Substring(0, i1);
+                                    keptLine = keptLine.Substring(0, i1);
                                 }
                             }
-                            tmpList2.Add(s2);
+                            keptLines.Add(keptLine);
                         }
-                        json = string.Join(System.Environment.NewLine, tmpList2);
+                        json = string.Join(System.Environment.NewLine, keptLines);
                     }
                 }
                 catch (Exception)
@@ -120,10 +120,10 @@ partial class JsonNode
         if (!settings.Optimised)
         {
             Regex re1 = new Regex("\\\\\"");
-            long backqouteCount = re1.Matches(json).Count;
+            long escapedQuoteCount = re1.Matches(json).Count;
             Regex re2 = new Regex("\"");
             long quoteCount = re2.Matches(json).Count;
-            if (backqouteCount > 0 && ((decimal)backqouteCount / quoteCount > 0.8m))
+            if (escapedQuoteCount > 0 && ((decimal)escapedQuoteCount / quoteCount > 0.8m))
             {
                 json = json.Replace("\\\"", "\"");
             }
@@ -261,27 +261,27 @@ partial class JsonNode
         {
             json = json.Substring(startOfValidJSONIndex);
 
-            var tmpList = json.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None).ToList();
-            List<string> tmpList2 = new List<string>();
-            if (tmpList.Count > 0)
+            var lines = json.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None).ToList();
+            List<string> keptLines = new List<string>();
+            if (lines.Count > 0)
             {
 
-                foreach (string s in tmpList)
+                foreach (string s in lines)
                 {
-                    string s2 = string.Empty;
+                    string keptLine = string.Empty;
                     if (startOfValidJSONIndex == StartOfValidJSONIndex(s))
                     {
-                        s2 = s.Substring(startOfValidJSONIndex);
+                        keptLine = s.Substring(startOfValidJSONIndex);
                     }
                     else
                     {
-                        s2 = s;
+                        keptLine = s;
                     }
-                    tmpList2.Add(s2);
+                    keptLines.Add(keptLine);
                 }
 
             }
-            json = string.Join(System.Environment.NewLine, tmpList2);
+            json = string.Join(System.Environment.NewLine, keptLines);
         }
         // Tweet text often holds raw quotes. Between each "text" key and the last "," before the
         // next key, every unescaped quote except the closing one gets a backslash. The + 10 skips
@@ -575,13 +575,13 @@ partial class JsonNode
             m_dataConvertedKey = ((dynamic)obj).Key;
         }
 
-        m_totalEnumberableItems = 0;
+        m_totalEnumerableItems = 0;
         // A string is enumerable too, so for a string value this counts its characters.
         if (obj is System.Collections.IEnumerable)
         {
             foreach (var o in (System.Collections.IEnumerable)obj)
             {
-                m_totalEnumberableItems += 1;
+                m_totalEnumerableItems += 1;
             }
         }
 
@@ -609,9 +609,9 @@ partial class JsonNode
             if (IsPrimitive)
             {
                 if (settings.LowerCaseBooleans && underlyingType == (Type)boolType)
-                    m_PrivativeValue = Convert.ToBoolean(obj) ? "true" : "false";
+                    m_primitiveValue = Convert.ToBoolean(obj) ? "true" : "false";
                 else
-                    m_PrivativeValue = obj;
+                    m_primitiveValue = obj;
             }
         }
         AddChildren(obj);

@@ -18,8 +18,8 @@ using System.Text;
             {
                 return "null";
             }
-            var oval = o.GetType();
-            if (oval == typeof(DynamicJsonObject))
+            var type = o.GetType();
+            if (type == typeof(DynamicJsonObject))
             {
                 // The wrapped dictionary is serialized at the same level, so unwrapping adds no
                 // indentation.
@@ -28,7 +28,7 @@ using System.Text;
             }
 
             // Primitive element
-            else if (IsPrimitiveType(oval))
+            else if (IsPrimitiveType(type))
             {
                 if (o is bool)
                 {
@@ -59,7 +59,7 @@ using System.Text;
                 return ("\"" + o.Replace(@"\", @"\\").Replace("\"", "\\\"").Replace("\r\n", @"\n").Replace("\n", @"\n").Replace("\r", @"\n") + "\"");
             }
 
-            else if (oval.Name == "Dictionary`2")
+            else if (type.Name == "Dictionary`2")
             {
                 //object to list of key:value pairs
                 sb.Append("{");
@@ -74,7 +74,7 @@ using System.Text;
                 sb.Append(Environment.NewLine + GetTabs(level, -2) + "}");
             }
 
-            else if (oval == typeof(KeyValuePair<string, object>))
+            else if (type == typeof(KeyValuePair<string, object>))
             {
                 var valuePair = (KeyValuePair<String, Object>)o;
                 // An empty key writes only the value, with no name and no line break.
@@ -88,7 +88,7 @@ using System.Text;
                 }
             }
 
-            else if (oval == arrayListType || oval == objectArrayType)
+            else if (type == arrayListType || type == objectArrayType)
             {
                 int ctr = 0;
                 sb.Append("[");

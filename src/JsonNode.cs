@@ -20,10 +20,10 @@ partial class JsonNode
     private int nodeID;
     private bool m_isPrimitive;
     bool? isEmbeddedJSON;
-    private object m_PrivativeValue;
+    private object m_primitiveValue;
     int? matrixHeight;
     int? matrixIndex;
-    long processedPrimativesSoFar = 0;
+    long processedPrimitivesSoFar = 0;
     List<JsonNode> children;
     private Action<int, string> statusDelegate;
     private string m_dataConvertedKey;
@@ -51,7 +51,7 @@ partial class JsonNode
 
     TypeOfItem? typeOfStructure;
     bool? expandedEnumerableItem;
-    int m_totalEnumberableItems = 0;
+    int m_totalEnumerableItems = 0;
     bool? idStyleDictionary;
     bool? keyValuePairWrittenOnRows;
     bool NoPrefix;
@@ -91,18 +91,18 @@ partial class JsonNode
 
         var delims = new List<char>() { ';', '|', ',', '\t' };
 
-        var tempChars_StringCountOccurances = delims.ToDictionary(k => k, v => 0);
+        var delimiterCounts = delims.ToDictionary(k => k, v => 0);
         
         foreach (var c in delims)
         {
-                tempChars_StringCountOccurances[c] = CSVline.Count(t => t == c);
+                delimiterCounts[c] = CSVline.Count(t => t == c);
         }
 
         // OrderByDescending is stable, so a tie goes to the earlier entry in the list order ';',
         // '|', ',', tab. A line with none of these characters returns ';'.
-        var sortedChars = tempChars_StringCountOccurances.OrderByDescending(tt => tt.Value);
-        var mostLikelyOccurance = sortedChars.FirstOrDefault().Key;
-        return mostLikelyOccurance;
+        var sortedChars = delimiterCounts.OrderByDescending(tt => tt.Value);
+        var mostLikelyDelimiter = sortedChars.FirstOrDefault().Key;
+        return mostLikelyDelimiter;
     }
     public static bool IsXLSX(string outputFolder, string filePath)
     {

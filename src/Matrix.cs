@@ -692,7 +692,7 @@ internal class Matrix : List<Dictionary<string, string>> {
     /// Without append, any existing file is deleted first, so stale content never remains.
     /// </summary>
     public WriteToCSVResponse WriteToCSV(string path, bool append, string excludeColList = "", string reference = "", bool applyColFilterForViewData = false) {
-        var WriteToCSVResponse = new WriteToCSVResponse();
+        var response = new WriteToCSVResponse();
 
         var separator = settings.Delimeter;
 
@@ -727,11 +727,11 @@ internal class Matrix : List<Dictionary<string, string>> {
             sw.Close();
         }
 
-        WriteToCSVResponse.header = SortedHeaders;
+        response.header = SortedHeaders;
 
-        WriteToCSVResponse.success = true;
+        response.success = true;
 
-        return WriteToCSVResponse;
+        return response;
     }
 
     public class WriteToCSVResponse {
@@ -1067,19 +1067,19 @@ internal class Matrix : List<Dictionary<string, string>> {
             return false;
         }
         try {
-            Int64 dto = Convert.ToInt64(theValue);
+            Int64 number = Convert.ToInt64(theValue);
 
             // The value is accepted as a Unix time if it lands within 30 years back or 100 years
             // ahead, read either as seconds or as milliseconds. Short numeric ids fall outside
             // both windows.
             if (
                 (
-                    (dto > DateTimeOffset.UtcNow.AddYears(-30).ToUnixTimeSeconds()) &&
-                    (dto < DateTimeOffset.UtcNow.AddYears(100).ToUnixTimeSeconds())
+                    (number > DateTimeOffset.UtcNow.AddYears(-30).ToUnixTimeSeconds()) &&
+                    (number < DateTimeOffset.UtcNow.AddYears(100).ToUnixTimeSeconds())
                 ) ||
                 (
-                    (dto > DateTimeOffset.UtcNow.AddYears(-30).ToUnixTimeMilliseconds()) &&
-                    (dto < DateTimeOffset.UtcNow.AddYears(100).ToUnixTimeMilliseconds())
+                    (number > DateTimeOffset.UtcNow.AddYears(-30).ToUnixTimeMilliseconds()) &&
+                    (number < DateTimeOffset.UtcNow.AddYears(100).ToUnixTimeMilliseconds())
                 )
             ) {
                 return true;
@@ -1118,29 +1118,29 @@ internal class Matrix : List<Dictionary<string, string>> {
             return string.Empty;
         }
         try {
-            DateTime? a = null;
+            DateTime? date = null;
             if (isUnixTime) {
                 // The value is floored through decimal, so "1700000000.9" becomes 1700000000. Text
                 // that is not numeric throws here and ends up in the catch below.
-                var theDate2 = Convert.ToInt64(Math.Floor(Convert.ToDecimal(theDate)));
+                var epochNumber = Convert.ToInt64(Math.Floor(Convert.ToDecimal(theDate)));
                 // Both ranges are the span DateTimeOffset accepts, from year 1 to the end of year
                 // 9999. A value that fits as seconds is read as seconds first. For example,
                 // 1700000000 is read as seconds, 1700000000000 is too large and is read as
                 // milliseconds, and 1700000000000000 falls through to the microsecond branch.
-                if (theDate2 >= -62135596800L && theDate2 <= 253402300799L) {
-                    a = DateTimeOffset.FromUnixTimeSeconds(theDate2).DateTime; // for epoch times in seconds
-                } else if (theDate2 >= -62135596800000L && theDate2 <= 253402300799999L) {
-                    a = DateTimeOffset.FromUnixTimeMilliseconds(theDate2).DateTime; // for standard epoch times in ms
+                if (epochNumber >= -62135596800L && epochNumber <= 253402300799L) {
+                    date = DateTimeOffset.FromUnixTimeSeconds(epochNumber).DateTime; // for epoch times in seconds
+                } else if (epochNumber >= -62135596800000L && epochNumber <= 253402300799999L) {
+                    date = DateTimeOffset.FromUnixTimeMilliseconds(epochNumber).DateTime; // for standard epoch times in ms
                 } else { // we are dealing with epoch times in microseconds
                     // Anything beyond the millisecond range is treated as microseconds and divided
                     // by 1000, so sub-millisecond precision is dropped.
-                    a = DateTimeOffset.FromUnixTimeMilliseconds(theDate2 / 1000).DateTime;
+                    date = DateTimeOffset.FromUnixTimeMilliseconds(epochNumber / 1000).DateTime;
                 }
             } else {
-                a = DateTimeOffset.Parse(theDate).DateTime;
+                date = DateTimeOffset.Parse(theDate).DateTime;
             }
 
-            return a.Value.ToString(newFormat);
+            return date.Value.ToString(newFormat);
         } catch (Exception) {
             // On any parse or range failure the original text is returned unchanged, so a column
             // that was wrongly taken for dates keeps its data.
@@ -1199,21 +1199,21 @@ internal class Matrix : List<Dictionary<string, string>> {
                     }
 
                     var isUnixTime = ProbablyUnixDateValue(testValue);
-                    var i2 = 1;
+                    var dataRowIndex = 1;
                     foreach (var dateValue in FinalMatrix.Skip(1).Select(c => c[colIndex])) {
-                        this.FinalMatrix[i2][colIndex] = ChangeDateFormat(dateValue, newDateFormat, isUnixTime);
+                        this.FinalMatrix[dataRowIndex][colIndex] = ChangeDateFormat(dateValue, newDateFormat, isUnixTime);
                         if (newDateFormat.Contains("|||")) {
-                            var splitValues = this.FinalMatrix[i2][colIndex].Split(new string[] { "|||" }, StringSplitOptions.None);
-                            this.FinalMatrix[i2][colIndex] = splitValues[0];
+                            var splitValues = this.FinalMatrix[dataRowIndex][colIndex].Split(new string[] { "|||" }, StringSplitOptions.None);
+                            this.FinalMatrix[dataRowIndex][colIndex] = splitValues[0];
                             for (var i = 1; i < newDateFormatSplit.Count(); i++) {
                                 // When a value did not convert and holds no separator, the extra
                                 // cells are filled with empty strings so every row keeps the same
                                 // width as the header.
                                 var newVal = splitValues.Count() > 1 ? splitValues[i] : String.Empty;
-                                this.FinalMatrix[i2].Insert(colIndex + i, newVal);
+                                this.FinalMatrix[dataRowIndex].Insert(colIndex + i, newVal);
                             }
                         }
-                        i2 += 1;
+                        dataRowIndex += 1;
                     }
 
                     if (newDateFormatSplit != null) {
@@ -1243,24 +1243,24 @@ internal class Matrix : List<Dictionary<string, string>> {
         foreach (var originalRow in this.FinalMatrix.Skip(1)) {
             var newSql = sub.Task.SQL;
 
-            foreach (var brp in sub.SubQueryParameters) {
-                var wherePiece = sub.Wheres.Where(w => w.Field == brp.SubField).FirstOrDefault();
+            foreach (var parameter in sub.SubQueryParameters) {
+                var wherePiece = sub.Wheres.Where(w => w.Field == parameter.SubField).FirstOrDefault();
                 string fieldVal = originalRow[headerRow.IndexOf(GetColumn(wherePiece.Field.Name))];
 
                 // For each row, the referenced "alias.field" in the subquery SQL is replaced by
                 // the row's value, quoted with single quotes. Single quotes are removed from the
                 // value first. One query then runs per data row.
-                newSql = newSql.Replace(brp.ReferenceField.Table.Alias + "." + brp.ReferenceField.Name, "'" + fieldVal?.Replace("'", String.Empty) + "'");
+                newSql = newSql.Replace(parameter.ReferenceField.Table.Alias + "." + parameter.ReferenceField.Name, "'" + fieldVal?.Replace("'", String.Empty) + "'");
             }
 
             var newRow = new List<string>();
             newRow = originalRow.ToList();
 
-            var task2 = new SQLTask() {
+            var task = new SQLTask() {
                 SQL = newSql
             };
 
-            var query = new SQLQuery(this.settings, task2) {
+            var query = new SQLQuery(this.settings, task) {
                 SubQueryParent = sub, //tell the query to turn itself int >>> select 'foo', (select count(*) from my_table where a = b)
                 IsSubquery = true
             };
@@ -1413,8 +1413,8 @@ internal class Matrix : List<Dictionary<string, string>> {
     }
 
     internal void ApplyColumnRenameRules(List<SettingValues.ColumnRenameRule> searchReplace) {
-        foreach (var columName in searchReplace) {
-            FinalMatrix[0] = FinalMatrix[0].Select(c => c.Replace(columName.Find, columName.Replace)).ToList();
+        foreach (var rule in searchReplace) {
+            FinalMatrix[0] = FinalMatrix[0].Select(c => c.Replace(rule.Find, rule.Replace)).ToList();
         }
     }
 
