@@ -49,11 +49,8 @@ using System.Text.Json;
             // names even after earlier cells have been renamed; two blank headers both count as ""
             // and the second becomes "#untitled2".
             var headers = csvLines[0].ToList();
-            foreach (var h in headers)
+            foreach (var header in headers)
             {
-
-                var header = h;
-
                 if (header.Trim() == string.Empty)
                 {
                     csvLines[0][headerIndex] = "#untitled";

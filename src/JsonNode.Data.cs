@@ -116,8 +116,7 @@ using System.Threading;
             }
             if (structure.GetType() == typeof(KeyValuePair<string, dynamic>))
             {
-                KeyValuePair<string, dynamic> kvp = (KeyValuePair<string, dynamic>)structure;
-
+                // A pair whose value is not an object counts nothing.
             }
             else if (structure.GetType() == typeof(Dictionary<string, dynamic>))
             {
@@ -211,6 +210,6 @@ using System.Threading;
         {
             // An already escaped backslash-backslash-quote sequence is first collapsed to a bare
             // quote, then every quote is escaped. For example, a"b becomes a\"b.
-            return "" + value.Replace(@"\\""", "\"").Replace("\"", "\\\"") + "";
+            return value.Replace(@"\\""", "\"").Replace("\"", "\\\"");
         }
     }

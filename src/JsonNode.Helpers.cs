@@ -363,7 +363,7 @@ Enumerable.Range(
             else
             {
                 //takes too long, but should be more accurate
-                var test = new JsonNode(this.settings, jsonToTest, this.epochToReadableDates, looseValidation, true, extremelyStrictValidation, null, null);
+                new JsonNode(this.settings, jsonToTest, this.epochToReadableDates, looseValidation, true, extremelyStrictValidation, null, null);
             }
         }
         catch

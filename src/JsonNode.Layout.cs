@@ -212,9 +212,6 @@ partial class JsonNode
         var prefixes2 = subNode2.PrimitiveChildKeys;
 
         var minlength = prefixes1.Count > prefixes2.Count ? prefixes2.Count : prefixes1.Count;
-        // The lengths are taken before the empty check, but only minlength is used, as the
-        // divisor.
-        var maxlength = prefixes1.Count >= prefixes2.Count ? prefixes1.Count : prefixes2.Count;
 
         if (prefixes1.Count < 1 || prefixes2.Count < 1)
         {
@@ -437,8 +434,6 @@ partial class JsonNode
             {
                 if (typeOfStructure == TypeOfItem.Dictionary)
                 {
-                    var x = PrimitiveChildKeys;
-
                     var childrenSharingKeys = 0;
                     foreach (var item in Children)
                     {
@@ -476,13 +471,9 @@ partial class JsonNode
 
     bool IsGuid(string value)
     {
-        bool isvalid;
-        Guid g;
         // Any format accepted by Guid.TryParse counts, so GUID-like keys are always written on
         // rows.
-        isvalid = Guid.TryParse(value, out g);
-
-        return isvalid;
+        return Guid.TryParse(value, out _);
     }
 
     bool HeaderMatches

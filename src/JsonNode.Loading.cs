@@ -604,11 +604,10 @@ partial class JsonNode
 
         if (IsKeyValuePair == false && obj != null)
         {
-            Type underlyingType = obj.GetType();
-            m_isPrimitive = IsPrimitiveType(underlyingType) && !IsEmbeddedJSON;
+            m_isPrimitive = IsPrimitiveType(type) && !IsEmbeddedJSON;
             if (IsPrimitive)
             {
-                if (settings.LowerCaseBooleans && underlyingType == (Type)boolType)
+                if (settings.LowerCaseBooleans && type == (Type)boolType)
                     m_primitiveValue = Convert.ToBoolean(obj) ? "true" : "false";
                 else
                     m_primitiveValue = obj;

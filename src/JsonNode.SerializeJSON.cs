@@ -12,7 +12,6 @@ using System.Text;
     {
         private string SerializeJSON(dynamic o, int level)
         {
-            decimal d;
             StringBuilder sb = new StringBuilder();
             if (o is null)
             {
@@ -36,7 +35,7 @@ using System.Text;
                 }
                 // check for numbers before treating as string
                 string text = Convert.ToString(o, CultureInfo.InvariantCulture);
-                if (Decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out d) && d.ToString(CultureInfo.InvariantCulture) == text)
+                if (Decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) && d.ToString(CultureInfo.InvariantCulture) == text)
                 {
                     // Any primitive whose invariant text parses as a decimal and reads the same
                     // when written back is written bare, so a string holding digits such as "42"

@@ -101,8 +101,7 @@ partial class JsonNode
         // OrderByDescending is stable, so a tie goes to the earlier entry in the list order ';',
         // '|', ',', tab. A line with none of these characters returns ';'.
         var sortedChars = delimiterCounts.OrderByDescending(tt => tt.Value);
-        var mostLikelyDelimiter = sortedChars.FirstOrDefault().Key;
-        return mostLikelyDelimiter;
+        return sortedChars.FirstOrDefault().Key;
     }
     public static bool IsXLSX(string outputFolder, string filePath)
     {

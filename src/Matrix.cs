@@ -31,13 +31,12 @@ internal class Matrix : List<Dictionary<string, string>> {
     public void EditAll(IDictionary<string, string> values) {
 
         foreach (var key in values.Keys) {
-            var fixedKey = key.ToString();
-            if (fixedKey.Contains("@@@")) {
-                var theValue = values[fixedKey.ToString()].ToString();
+            if (key.Contains("@@@")) {
+                var theValue = values[key].ToString();
 
-                var fixedKeyParts = fixedKey.ToString().Split(new string[] { "@@@" }, StringSplitOptions.None);
-                var path = fixedKeyParts[0];
-                var line = Convert.ToInt32(fixedKeyParts[1]);
+                var keyParts = key.Split(new string[] { "@@@" }, StringSplitOptions.None);
+                var path = keyParts[0];
+                var line = Convert.ToInt32(keyParts[1]);
                 var node = Find(path, line);
 
                 if (node == null) {
@@ -207,14 +206,12 @@ internal class Matrix : List<Dictionary<string, string>> {
 
 
         if ((extraColumnValues != null) && (extraColumnValues.Count() > 0)) {
-            var i = 0;
             foreach (var extraColumnValue in extraColumnValues) {
                 for (int j = 0; j < this.Count(); j++) {
                     // Every extra value gets its own "zalnonex_reference_" column, repeated on
                     // every row built so far, so it is not wrapped down again.
                     AddValue(j, "zalnonex_reference_" + extraColumnValue.Key, extraColumnValue.Value, null, true, false);
                 }
-                i += 1;
             }
         }
 
@@ -267,18 +264,16 @@ internal class Matrix : List<Dictionary<string, string>> {
 
 
             foreach (var col in line) {
-                var paddedCol = col;
-
-                if (columnHeadingsAlreadySeenAndIndexMap.ContainsKey(paddedCol.Key)) {
-                    maxIndexSoFar = columnHeadingsAlreadySeenAndIndexMap[paddedCol.Key];
+                if (columnHeadingsAlreadySeenAndIndexMap.ContainsKey(col.Key)) {
+                    maxIndexSoFar = columnHeadingsAlreadySeenAndIndexMap[col.Key];
                 } else {
-                    var found = header.Where(h => h.OriginalNameAlsoUsedForKey == paddedCol.Key).FirstOrDefault();
+                    var found = header.Where(h => h.OriginalNameAlsoUsedForKey == col.Key).FirstOrDefault();
 
                     if (found != null) {
                         maxIndexSoFar = header.IndexOf(found);
-                        columnHeadingsAlreadySeenAndIndexMap[paddedCol.Key] = maxIndexSoFar;
+                        columnHeadingsAlreadySeenAndIndexMap[col.Key] = maxIndexSoFar;
                     } else {
-                        var item = new Heading() { OriginalNameAlsoUsedForKey = paddedCol.Key, DisplayName = null };
+                        var item = new Heading() { OriginalNameAlsoUsedForKey = col.Key, DisplayName = null };
                         if (firstPass) {
                             // On the first pass, a new key is inserted right after the last known
                             // column seen in the same row, so related columns stay together. Later
@@ -304,11 +299,7 @@ internal class Matrix : List<Dictionary<string, string>> {
         }
 
 
-        if (smartOrdering & firstPass) {
-            SortedHeaders = header;
-        } else {
-            SortedHeaders = header;
-        }
+        SortedHeaders = header;
 
 
         SortedHeaders = SetColumnDisplayNames(SortedHeaders);
@@ -451,9 +442,9 @@ internal class Matrix : List<Dictionary<string, string>> {
     public void ReverseRows() {
         this.FinalMatrix.Reverse();
         if (firstPass) {
-            var tempItem = this.FinalMatrix[this.FinalMatrix.Count() - 1];
-            this.FinalMatrix.Remove(tempItem);
-            this.FinalMatrix.Insert(0, tempItem);
+            var headerRow = this.FinalMatrix[this.FinalMatrix.Count() - 1];
+            this.FinalMatrix.Remove(headerRow);
+            this.FinalMatrix.Insert(0, headerRow);
         }
     }
 
@@ -718,7 +709,7 @@ internal class Matrix : List<Dictionary<string, string>> {
                     // as stored.
                     joinedLine = String.Join(separator, line.Select(x => String.Format("\"{0}\"", FixQuotes(DecodeString(x)))));
                 } else {
-                    joinedLine = String.Join(separator, line.Select(x => x));
+                    joinedLine = String.Join(separator, line);
                 }
 
                 sw.WriteLine(joinedLine);
@@ -1052,8 +1043,7 @@ internal class Matrix : List<Dictionary<string, string>> {
         // passes and is then checked by TryParse.
         if (theValue.Length >= 20 && theValue.Length < 40) {
             if (theValue.All(c => Char.IsDigit(c) || "TZ+:-.".Contains(c))) {
-                DateTimeOffset dto;
-                return DateTimeOffset.TryParse(theValue, out dto);
+                return DateTimeOffset.TryParse(theValue, out _);
             }
         }
 
@@ -1063,7 +1053,7 @@ internal class Matrix : List<Dictionary<string, string>> {
         if (theValue == null || theValue.Length == 0) {
             return false;
         }
-        if (!theValue.ToString().All(c => Char.IsDigit(c))) {
+        if (!theValue.All(c => Char.IsDigit(c))) {
             return false;
         }
         try {
@@ -1171,7 +1161,6 @@ internal class Matrix : List<Dictionary<string, string>> {
             if (
                 this.settings.ConvertEpochDates ||
                 (this.settings.DateToCustomFormat != null && this.settings.DateToCustomFormat != String.Empty) ||
-                (this.settings.DateToCustomFormat != null && this.settings.DateToCustomFormat != String.Empty) ||
                 this.settings.DateToISODate
                 ) {
 
@@ -1233,8 +1222,7 @@ internal class Matrix : List<Dictionary<string, string>> {
         var headerRow = this.FinalMatrix[0].ToList();
 
         //add the extra column
-        var subFieldColumn = new List<string>();
-        subFieldColumn = this.FinalMatrix[0].ToList();
+        var subFieldColumn = this.FinalMatrix[0].ToList();
 
         // The alias of the select field that owns this subquery becomes the new column's header.
         var sqlField = sub.SubQueryParent.SelectFields.Where(s => s.SubQuery == sub).FirstOrDefault();
@@ -1253,8 +1241,7 @@ internal class Matrix : List<Dictionary<string, string>> {
                 newSql = newSql.Replace(parameter.ReferenceField.Table.Alias + "." + parameter.ReferenceField.Name, "'" + fieldVal?.Replace("'", String.Empty) + "'");
             }
 
-            var newRow = new List<string>();
-            newRow = originalRow.ToList();
+            var newRow = originalRow.ToList();
 
             var task = new SQLTask() {
                 SQL = newSql

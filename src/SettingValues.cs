@@ -45,7 +45,7 @@ public class SettingValues
         get
         {
             // Returns true only when pointers are 4 bytes, so any other size counts as 64-bit.
-            return IntPtr.Size == 4 ? true : IntPtr.Size == 8 ? false : false;
+            return IntPtr.Size == 4;
         }
     }
     public SettingValues.OutputTypes Output { get; set; }
@@ -236,7 +236,7 @@ public class SettingValues
     { get; set; } = new List<string>();
 
     public List<ColumnHeadingFilter> MatrixColumns
-    { get; set; } = new List<ColumnHeadingFilter>(new List<ColumnHeadingFilter>());
+    { get; set; } = new List<ColumnHeadingFilter>();
     /// <summary>
     /// Appending applies only to a specified filename with overwrite mode 1.
     /// </summary>
@@ -551,8 +551,6 @@ public class SettingValues
             // Each rename is guarded by File.Exists, so running this again after the move does
             // nothing; an old file is left where it is when the new one already exists, and the
             // new one is read.
-            if (File.Exists("jsoncsv-settings.xml") && !File.Exists("settings.zalnonex"))
-                File.Move("jsoncsv-settings.xml", "settings.zalnonex");
             if (File.Exists("settings.jsoncsv") && !File.Exists("settings.zalnonex"))
                 File.Move("settings.jsoncsv", "settings.zalnonex");
 
