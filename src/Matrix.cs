@@ -1275,10 +1275,10 @@ internal class Matrix : List<Dictionary<string, string>> {
         var indexToCompare = FinalMatrix[0].IndexOf(GetColumn(colName));
         foreach (var row in this.FinalMatrix.Skip(1)) {
             if (
-            (operationType == SQLQuery.OperatorEqual && row[indexToCompare] == colValue) ||
-            (operationType == SQLQuery.OperatorNotEqual && row[indexToCompare] != colValue) ||
-            (operationType == SQLQuery.OperatorLessThan && Convert.ToDecimal(row[indexToCompare]) < Convert.ToDecimal(colValue)) ||
-            (operationType == SQLQuery.OperatorGreaterThan && Convert.ToDecimal(row[indexToCompare]) > Convert.ToDecimal(colValue))
+            (operationType == SQLOperator.Equal && row[indexToCompare] == colValue) ||
+            (operationType == SQLOperator.NotEqual && row[indexToCompare] != colValue) ||
+            (operationType == SQLOperator.LessThan && Convert.ToDecimal(row[indexToCompare]) < Convert.ToDecimal(colValue)) ||
+            (operationType == SQLOperator.GreaterThan && Convert.ToDecimal(row[indexToCompare]) > Convert.ToDecimal(colValue))
             ) {
                 newCollection.Add(row);
             }
@@ -1342,10 +1342,10 @@ internal class Matrix : List<Dictionary<string, string>> {
         var indexToCompare2 = FinalMatrix[0].IndexOf(GetColumn(columnNameToCompare2));
         foreach (var row in this.FinalMatrix.Skip(1)) {
                 if (
-                (operationType == SQLQuery.OperatorEqual && row[indexToCompare1] == row[indexToCompare2]) ||
-                    (operationType == SQLQuery.OperatorNotEqual && row[indexToCompare1] != row[indexToCompare2]) ||
-                    (operationType == SQLQuery.OperatorLessThan && Convert.ToDecimal(row[indexToCompare1]) < Convert.ToDecimal(row[indexToCompare2])) ||
-                    (operationType == SQLQuery.OperatorGreaterThan && Convert.ToDecimal(row[indexToCompare1]) > Convert.ToDecimal(row[indexToCompare2]))
+                (operationType == SQLOperator.Equal && row[indexToCompare1] == row[indexToCompare2]) ||
+                    (operationType == SQLOperator.NotEqual && row[indexToCompare1] != row[indexToCompare2]) ||
+                    (operationType == SQLOperator.LessThan && Convert.ToDecimal(row[indexToCompare1]) < Convert.ToDecimal(row[indexToCompare2])) ||
+                    (operationType == SQLOperator.GreaterThan && Convert.ToDecimal(row[indexToCompare1]) > Convert.ToDecimal(row[indexToCompare2]))
                     ) {
                     newCollection.Add(row);
                 }

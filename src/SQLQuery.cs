@@ -15,12 +15,7 @@ namespace ZalnoNex
         /// </summary>
         internal class SQLQuery
         {
-            public const SQLOperator OperatorEqual = SQLOperator.Equal;
-            public const SQLOperator OperatorNotEqual = SQLOperator.NotEqual;
-            public const SQLOperator OperatorLessThan = SQLOperator.LessThan;
-            public const SQLOperator OperatorGreaterThan = SQLOperator.GreaterThan;
-
-            private static readonly Dictionary<string, SQLOperator> operators = new Dictionary<string, SQLOperator> { ["="] = OperatorEqual, ["!="] = OperatorNotEqual, ["<>"] = OperatorNotEqual, ["<"] = OperatorLessThan, [">"] = OperatorGreaterThan };
+            private static readonly Dictionary<string, SQLOperator> operators = new Dictionary<string, SQLOperator> { ["="] = SQLOperator.Equal, ["!="] = SQLOperator.NotEqual, ["<>"] = SQLOperator.NotEqual, ["<"] = SQLOperator.LessThan, [">"] = SQLOperator.GreaterThan };
             private static readonly string[] keywords = { "SELECT", "DISTINCT", "AS", "FROM", "WHERE", "AND" };
             private static readonly Regex tokenPattern = new Regex(@"\s*('(?:[^']|'')*'|\d+(?:\.\d+)?|[A-Za-z_][\w.]*|!=|<>|[=<>(),*-]|\S)");
 
@@ -231,7 +226,7 @@ namespace ZalnoNex
                 if (IsOuterColumn(where.Value) || !IsColumn(where.Field.Name))
                 {
                     (where.Field, where.Value) = (where.Value, where.Field);
-                    where.Operator = where.Operator == OperatorLessThan ? OperatorGreaterThan : where.Operator == OperatorGreaterThan ? OperatorLessThan : where.Operator;
+                    where.Operator = where.Operator == SQLOperator.LessThan ? SQLOperator.GreaterThan : where.Operator == SQLOperator.GreaterThan ? SQLOperator.LessThan : where.Operator;
                 }
                 if (IsOuterColumn(where.Field))
                 {
