@@ -45,9 +45,7 @@ Enumerable.Range(
         var sb = new StringBuilder();
         var stringStarted = false;
         var fieldNameStarted = false;
-        var nameValueStarted = false;
         var tabCount = 0;
-        var jsonLength = json.Length;
         var itr = 0;
 
         foreach (char c in json)
@@ -238,7 +236,7 @@ Enumerable.Range(
             // escaped quote within a string breaks this pairing.
             IncomingString = quotedWords.Replace(IncomingString, "");
         }
-        catch (TimeoutException e)
+        catch (TimeoutException)
         {
 
         }
@@ -286,7 +284,7 @@ Enumerable.Range(
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             return false;
         }

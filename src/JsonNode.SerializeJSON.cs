@@ -100,7 +100,7 @@ using System.Text;
                         // of Length throws on a list, which falls through to Count.
                         len = o.Length;
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         len = o.Count;
                     }

@@ -128,7 +128,7 @@ partial class JsonNode
                 System.IO.File.Delete(ii.extractedPath);
             }
         }
-        catch(Exception e)
+        catch (Exception)
         {
         }
         return res;
@@ -152,14 +152,14 @@ partial class JsonNode
             {
                 unzippedEntries = UnzipFile(outputFolder, csvOrZipPath);
             }
-            catch (JsonNode.ZipWithinZipException e)
+            catch (JsonNode.ZipWithinZipException)
             {
                 return new CSVToJSONResponse()
                 {
                     Error = "Extracting zip file within other zip files not yet supported.  Contact us if you would like this feature."
                 };
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return new CSVToJSONResponse()
                 {
@@ -321,7 +321,7 @@ partial class JsonNode
                                 // delimiters are not included.
                                 response.InputSizeInBytes += next.Length;
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
                                 response.Error = $"Could not read line {(lineNumCount + 1).ToString()}, column {(innerCount + 1).ToString()} of this CSV file";
                                 return response;
@@ -332,7 +332,7 @@ partial class JsonNode
                     }
 
                 }
-                catch(Exception e)
+                catch (Exception)
                 {
                     response.Error = $"Not a valid CSV file.  Could not read line number {(lineNumCount + 1).ToString()}";
                     return response;
