@@ -1164,7 +1164,8 @@ internal class Matrix : List<Dictionary<string, string>> {
                 this.settings.DateToISODate
                 ) {
 
-                if (ProbablyUnixDateValue(testValue) || ProbablyJSONDateValue(testValue)) {
+                var isUnixTime = ProbablyUnixDateValue(testValue);
+                if (isUnixTime || ProbablyJSONDateValue(testValue)) {
                     string newDateFormat;
 
                     if (this.settings.DateToCustomFormat != null && this.settings.DateToCustomFormat != String.Empty) {
@@ -1187,7 +1188,6 @@ internal class Matrix : List<Dictionary<string, string>> {
                         }
                     }
 
-                    var isUnixTime = ProbablyUnixDateValue(testValue);
                     var dataRowIndex = 1;
                     foreach (var dateValue in FinalMatrix.Skip(1).Select(c => c[colIndex])) {
                         this.FinalMatrix[dataRowIndex][colIndex] = ChangeDateFormat(dateValue, newDateFormat, isUnixTime);
